@@ -121,7 +121,7 @@ static class ContributionUpload
         // Only headers are awaited, so the status is checked before the body is read.
         using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         if (!response.IsSuccessStatusCode) throw new IOException(response.StatusCode == HttpStatusCode.Unauthorized ? "The invitation is invalid or expired." : $"MineMaps could not accept the capture (HTTP {(int)response.StatusCode}).");
-        await using var stream = await response.Content.ReadAsStreamAsync();
+        using var stream = await response.Content.ReadAsStreamAsync();
         using var document = await JsonDocument.ParseAsync(stream);
         return document.RootElement.GetProperty("id").GetString() ?? "";
     }

@@ -28,6 +28,24 @@ internal sealed partial class DesktopWindow : Form
     }
 
     /// <summary>
+    /// Starts a scan of the entered server, or resumes the paused one and counts on from its
+    /// chunks. The host must parse as a hostname or IP. The target takes the form that
+    /// ContributionUpload.ParseInvite gives an invitation's address, so its world key names the
+    /// capture folder that Submit reads.
+    /// </summary>
+    private void StartScan()
+    {
+        string name = host.Text.Trim().Trim('[', ']');
+        if (Uri.CheckHostName(name) == UriHostNameType.Unknown) { status.Text = "Enter a Minecraft hostname or IP."; return; }
+        if (!paused) saved.Clear();
+        paused = false;
+        Uri remote = new($"minecraft://{(Uri.CheckHostName(name) == UriHostNameType.IPv6 ? $"[{name}]" : name)}:{port.Value}");
+        scanTarget = $"{remote.Host.Trim('[', ']')}:{remote.Port}";
+        worldKey = ContributionUpload.WorldKey(scanTarget);
+        Launch("desktop-scan.js", true);
+    }
+
+    /// <summary>
     /// Runs a scanner script under Node.js. With capture false it is the sign-in run; with capture
     /// true it is a bounded scan of the entered server. Only one child is tracked in process at a
     /// time.
