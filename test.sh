@@ -2,5 +2,5 @@
 # Builds the window and runs every test; installs the scanner's npm packages when missing.
 set -e
 cd "$(dirname "$0")"
-[ -d packages/scanner/node_modules ] || npm ci --prefix packages/scanner --no-audit --no-fund
+for folder in packages/scanner stubs; do [ -d $folder/node_modules ] || npm ci --prefix $folder --no-audit --no-fund; done
 dotnet test tests

@@ -1,5 +1,8 @@
 namespace MineMaps.Desktop.Tests;
 
+using System.IO;
+using System.Linq;
+using System.Text.Json;
 using Xunit;
 
 public class ScannerTests
@@ -13,5 +16,34 @@ public class ScannerTests
         Assert.Contains("DESKTOP_PROFILE StandInPlayer", first.Output);
         var second = TestData.Run("stubs/node.exe", "packages/scanner/src/desktop-link.js");
         Assert.Equal((0, "DESKTOP_PROFILE StandInPlayer\n"), second);
+    }
+
+    [Fact]
+    public void ScanSavesChunksUntilTheLimitOrStop()
+    {
+        var (server, port) = TestData.Serve("minecraft-server.js");
+        string output = Path.Combine(TestData.Home, "captures");
+        try
+        {
+            (string, string)[] environment = [("MC_HOST", "127.0.0.1"), ("MC_PORT", port.ToString()), ("MC_USERNAME", "minemaps-desktop"), ("MC_AUTH", "offline"), ("MC_WORLD_ID", "world"), ("MC_SCAN_MAX_CHUNKS", "3"), ("MC_SCAN_DURATION_SECONDS", "60"), ("SCANNER_OUTPUT", output)];
+            var limited = TestData.Run("/usr/bin/env", "node packages/scanner/src/desktop-scan.js", null, environment);
+            Assert.Equal(0, limited.Exit);
+            Assert.Equal(3, limited.Output.Split('\n').Count(line => line.StartsWith("Saved minecraft_overworld chunk ")));
+            string[] files = Directory.GetFiles(Path.Combine(output, "world", "minecraft_overworld"), "*.ndjson");
+            Assert.Equal(3, files.Length);
+            foreach (string file in files)
+            {
+                using JsonDocument capture = JsonDocument.Parse(File.ReadAllText(file));
+                var root = capture.RootElement;
+                Assert.Equal(Path.GetFileNameWithoutExtension(file), $"{root.GetProperty("chunkX").GetInt32()}_{root.GetProperty("chunkZ").GetInt32()}");
+                Assert.Equal(256, root.GetProperty("columns").GetArrayLength());
+                Assert.True(root.GetProperty("columns")[0].GetProperty("y").GetInt32() >= root.GetProperty("minY").GetInt32());
+                Assert.StartsWith("{", root.GetProperty("prismarine").GetString());
+            }
+            environment[5] = ("MC_SCAN_MAX_CHUNKS", "512");
+            var stopped = TestData.Run("/usr/bin/env", "node packages/scanner/src/desktop-scan.js", "stop\n", environment);
+            Assert.Equal((0, "Finishing bounded scan…"), (stopped.Exit, stopped.Output.Split('\n')[0]));
+        }
+        finally { server.Kill(); }
     }
 }

@@ -3,6 +3,9 @@ namespace MineMaps.Desktop.Tests;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 
 /// <summary>
 /// A temporary data folder for the program, set before Program.AppData is first read so no real
@@ -39,5 +42,24 @@ static class TestData
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);
+    }
+
+    /// <summary>
+    /// Starts a stand-in server from stubs/ on a free loopback port and waits until it accepts.
+    /// </summary>
+    internal static (Process Server, int Port) Serve(string script)
+    {
+        TcpListener free = new(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Process server = Process.Start(new ProcessStartInfo("node", $"stubs/{script} {port}") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Root })!;
+        for (int attempt = 0; attempt < 150; attempt++)
+        {
+            try { using TcpClient client = new("127.0.0.1", port); return (server, port); }
+            catch (SocketException) { Thread.Sleep(200); }
+        }
+        server.Kill();
+        throw new TimeoutException(script + " did not start.");
     }
 }
