@@ -14,7 +14,7 @@ namespace MineMaps.Desktop;
 
 static class ContributionUpload
 {
-    static readonly Uri Endpoint = new("https://uploads.example/api/contributions");
+    static readonly Uri Endpoint = new(Environment.GetEnvironmentVariable("CONTRIBUTIONS_ENDPOINT") ?? "https://uploads.example/api/contributions");
     /// <summary>
     /// A redirect is not followed, so it surfaces as a non-success status.
     /// </summary>
