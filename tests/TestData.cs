@@ -1,3 +1,6 @@
+// The tests share one data folder and vault, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MineMaps.Desktop.Tests;
 
 using System;

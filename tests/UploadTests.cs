@@ -10,22 +10,26 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Xunit;
 
-public class UploadTests
+/// <summary>
+/// The contributions server replacement, started before ContributionUpload reads its endpoint.
+/// </summary>
+public sealed class ContributionsServer : IDisposable
 {
-    /// <summary>
-    /// The contributions server replacement, started before ContributionUpload reads its endpoint.
-    /// </summary>
-    static readonly Process Server = StartServer();
-    static readonly string Captures = Path.Combine(TestData.Home, "upload-captures");
+    readonly Process server;
 
-    static Process StartServer()
+    public ContributionsServer()
     {
         Environment.SetEnvironmentVariable("CONTRIBUTIONS_DATA", Path.Combine(TestData.Home, "contributions"));
-        var (server, port) = TestData.Serve("contributions-server.js");
+        (server, int port) = TestData.Serve("contributions-server.js");
         Environment.SetEnvironmentVariable("CONTRIBUTIONS_ENDPOINT", $"http://127.0.0.1:{port}/api/contributions");
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
-        return server;
     }
+
+    public void Dispose() => server.Kill();
+}
+
+public class UploadTests : IClassFixture<ContributionsServer>
+{
+    static readonly string Captures = Path.Combine(TestData.Home, "upload-captures");
 
     static string Invite(string address, string extra = "") => TestData.Run("/usr/bin/env", $"node stubs/contributions-server.js invite {address} minecraft_overworld {extra}", null, ("CONTRIBUTIONS_DATA", Path.Combine(TestData.Home, "contributions"))).Output.Trim();
 
