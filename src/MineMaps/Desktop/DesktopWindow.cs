@@ -35,7 +35,7 @@ internal sealed partial class DesktopWindow : Form
     /// </summary>
     private void StartScan()
     {
-        string name = host.Text.Trim().Trim('[', ']');
+        string name = host.Text.Trim();
         if (Uri.CheckHostName(name) == UriHostNameType.Unknown) { status.Text = "Enter a Minecraft hostname or IP."; return; }
         if (!paused) saved.Clear();
         paused = false;
