@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds the window and runs every test; installs the scanner's npm packages when missing.
+# Builds the window and runs every test; installs the npm packages of the scanner and the stand-ins when missing.
 set -e
 cd "$(dirname "$0")"
 for folder in packages/scanner stubs; do [ -d $folder/node_modules ] || npm ci --prefix $folder --no-audit --no-fund; done

@@ -36,10 +36,11 @@ internal sealed partial class DesktopWindow : Form
     private void StartScan()
     {
         string name = host.Text.Trim();
-        if (Uri.CheckHostName(name) == UriHostNameType.Unknown) { status.Text = "Enter a Minecraft hostname or IP."; return; }
+        UriHostNameType type = Uri.CheckHostName(name);
+        if (type == UriHostNameType.Unknown) { status.Text = "Enter a Minecraft hostname or IP."; return; }
         if (!paused) saved.Clear();
         paused = false;
-        Uri remote = new($"minecraft://{(Uri.CheckHostName(name) == UriHostNameType.IPv6 ? $"[{name}]" : name)}:{port.Value}");
+        Uri remote = new($"minecraft://{(type == UriHostNameType.IPv6 ? $"[{name}]" : name)}:{port.Value}");
         scanTarget = $"{remote.Host.Trim('[', ']')}:{remote.Port}";
         worldKey = ContributionUpload.WorldKey(scanTarget);
         Launch("desktop-scan.js", true);
