@@ -1,10 +1,16 @@
 namespace MineMaps.Desktop.Tests;
 
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
+[Collection("Contributions")]
 public class ScannerTests
 {
     [Fact]
@@ -45,5 +51,26 @@ public class ScannerTests
             Assert.Equal((0, "Finishing bounded scan…"), (stopped.Exit, stopped.Output.Split('\n')[0]));
         }
         finally { server.Kill(); }
+    }
+
+    [Fact]
+    public void WindowCountsSavedLinesThatArriveAsTheScanExits()
+    {
+        // A node.exe on PATH whose saved-chunk line is still on its way when the process exits.
+        string bin = Directory.CreateDirectory(Path.Combine(TestData.Home, "bin")).FullName, node = Path.Combine(bin, "node.exe");
+        File.WriteAllText(node, "#!/bin/sh\nsleep 1; (sleep 1; echo 'Saved minecraft_overworld chunk 0 0') &\n");
+        Process.Start("chmod", $"+x \"{node}\"")!.WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Program.AppData).FullName, "profile-name.txt"), "StandInPlayer");
+        string history = Path.Combine(Program.AppData, "history.jsonl");
+        DesktopWindow? window = null;
+        T Field<T>(string name) => (T)typeof(DesktopWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window);
+        Thread ui = new(() => { window = new(); window.Shown += (_, _) => { Field<TextBox>("host").Text = "127.0.0.1"; Field<Button>("start").PerformClick(); }; Application.Run(window); });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        for (int wait = 0; wait < 100 && !File.Exists(history); wait++) Thread.Sleep(200);
+        window!.Invoke(new Action(window.Close));
+        ui.Join();
+        Assert.Contains("\"chunks\":1,\"outcome\":\"Saved\"", File.ReadAllText(history));
     }
 }

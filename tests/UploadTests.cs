@@ -27,7 +27,14 @@ public sealed class ContributionsServer : IDisposable
     public void Dispose() => server.Kill();
 }
 
-public class UploadTests : IClassFixture<ContributionsServer>
+/// <summary>
+/// The window's scan reads the endpoint too, so the scanner tests share the server.
+/// </summary>
+[CollectionDefinition("Contributions")]
+public class ContributionsCollection : ICollectionFixture<ContributionsServer> { }
+
+[Collection("Contributions")]
+public class UploadTests
 {
     static readonly string Captures = Path.Combine(TestData.Home, "upload-captures");
 

@@ -70,7 +70,8 @@ static class CredentialVault
 
     internal static void Clear()
     {
-        // Leftover temp files are deleted too.
+        // A folder that was never created holds nothing to clear. Leftover temp files are deleted too.
+        if (!Directory.Exists(DirectoryPath)) return;
         foreach (var name in Names)
             foreach (var suffix in new[] { ".bin", ".bin.tmp" }) File.Delete(Path.Combine(DirectoryPath, name + suffix));
     }

@@ -88,7 +88,9 @@ internal sealed partial class DesktopWindow : Form
         // marks end of stream and is skipped.
         next.OutputDataReceived += (_, e) => { if (e.Data is { } line && IsHandleCreated) BeginInvoke(() => Receive(line)); };
         next.ErrorDataReceived += (_, e) => { if (e.Data is { } line && IsHandleCreated) BeginInvoke(() => Receive(line)); };
-        next.Exited += (_, _) => { if (!IsDisposed && IsHandleCreated) BeginInvoke(() => OnExit(next)); };
+        // Exited can fire before the last data events; waiting here until the redirected output is
+        // drained queues those lines ahead of OnExit.
+        next.Exited += (_, _) => { next.WaitForExit(); if (!IsDisposed && IsHandleCreated) BeginInvoke(() => OnExit(next)); };
         try {
             // process and scanning are set only after Start succeeds, so a failed launch leaves
             // the window idle.
@@ -149,8 +151,8 @@ internal sealed partial class DesktopWindow : Form
     {
         // Exit events from a child that is no longer current are ignored.
         if (process != completed) return;
-        // With asynchronous reading, this waits until redirected output is drained, so late chunk
-        // lines are counted before the totals are written.
+        // The Exited handler already waited for the drained output, so late chunk lines were
+        // counted before the totals are written.
         completed.WaitForExit();
         int exit = completed.ExitCode;
         if (scanning)
