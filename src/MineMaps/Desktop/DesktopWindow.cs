@@ -151,8 +151,8 @@ internal sealed partial class DesktopWindow : Form
     {
         // Exit events from a child that is no longer current are ignored.
         if (process != completed) return;
-        // The Exited handler already waited for the drained output, so late chunk lines were
-        // counted before the totals are written.
+        // The Exited handler waited for the drained output, so this returns at once and late chunk
+        // lines are already counted before the totals are written.
         completed.WaitForExit();
         int exit = completed.ExitCode;
         if (scanning)
