@@ -48,11 +48,11 @@ static class CredentialVault
                 {
                     Directory.CreateDirectory(DirectoryPath);
                     var protectedBytes = ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser);
-                    var temporory = path + ".tmp";
+                    var temporary = path + ".tmp";
                     // Writing to a temp file and then moving it means a partial write never
                     // replaces the previous file.
-                    File.WriteAllBytes(temporory, protectedBytes);
-                    File.Move(temporory, path, true);
+                    File.WriteAllBytes(temporary, protectedBytes);
+                    File.Move(temporary, path, true);
                 }
                 finally { CryptographicOperations.ZeroMemory(bytes); }
             }
