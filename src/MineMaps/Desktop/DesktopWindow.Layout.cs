@@ -57,7 +57,7 @@ internal sealed partial class DesktopWindow : Form
     {
         Text = "MineMaps Desktop"; Size = new(840, 545); MinimumSize = new(730, 440);
         Font = new("Segoe UI", 10);
-        BackColor = System.Drawing.Color.FromArgb(244, 248, 240);
+        BackColor = Color.FromArgb(244, 248, 240);
         TableLayoutPanel layout = new() { Dock = DockStyle.Fill, Padding = new(16), ColumnCount = 1, RowCount = 9 };
         // Eight auto-sized rows for the header and controls; the ninth takes the remaining height
         // for the log.

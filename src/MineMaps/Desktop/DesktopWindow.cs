@@ -199,7 +199,7 @@ internal sealed partial class DesktopWindow : Form
                     // Only .ndjson files are packed, and entry names use forward slashes as zip
                     // paths expect.
                     using (ZipArchive archive = ZipFile.Open(temporary, ZipArchiveMode.Create)) foreach (string file in Directory.EnumerateFiles(captures, "*.ndjson", SearchOption.AllDirectories))
-                        ZipFileExtensions.CreateEntryFromFile(archive, file, Path.GetRelativePath(captures, file).Replace('\\', '/'));
+                        archive.CreateEntryFromFile(file, Path.GetRelativePath(captures, file).Replace('\\', '/'));
                     File.Move(temporary, destination, true);
                 }
                 finally { if (File.Exists(temporary)) File.Delete(temporary); }

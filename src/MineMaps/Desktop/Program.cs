@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using System;
 using System.IO;
 using System.Threading;
-using Environment = System.Environment;
 
 namespace MineMaps.Desktop;
 
